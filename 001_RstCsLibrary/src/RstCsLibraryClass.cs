@@ -27,6 +27,7 @@ namespace RstCsLibrary
         /// <param name="Data">Vector/text sent from R should be >= 0</param>
         public void Start(string argument1, byte[] Data)
         {
+            ReplyDataEvent?.Invoke(argument1, Data);
         }
     }
 }
