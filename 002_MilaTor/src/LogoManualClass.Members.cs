@@ -1,5 +1,3 @@
-using System;
-
 namespace MilaTor
 {
     public partial class LogoManualClass
