@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.NetworkInformation;
 using MilaTor;
 using SqlServerStub;
 using Xunit;
@@ -41,7 +42,8 @@ namespace Tests
     public class LogoManualClassOnStubTests
     {
         private const string DemoTables = "1,10,1;2,,1;3,30,1 | 10;30 | 11,10;12,10;31,30 | 101,10,11;102,10,12;301,30,31;401,40,31";
-        private readonly string server = "127.0.0.1," + TdsServer.Start(0, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Path.Combine(AppContext.BaseDirectory, "demo.sql"));
+        private readonly int port = TdsServer.Start(0, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()), Path.Combine(AppContext.BaseDirectory, "demo.sql"));
+        private string server => "127.0.0.1," + port;
 
         private string Reverse(string prefix, string id, out string message)
         {
@@ -54,11 +56,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Rows joined by ";", columns by ",".
+        /// Rows joined by ";", columns by ",". It shares the connection pool with Logomanualfisgerial.
         /// </summary>
         private string Query(string sql, params string[] values)
         {
-            using (SqlConnection connection = new SqlConnection("Server=" + server + ";User ID=sa;Password=secret"))
+            using (SqlConnection connection = new SqlConnection(new SqlConnectionStringBuilder { DataSource = server, UserID = "sa", Password = "secret" }.ConnectionString))
             using (SqlCommand command = new SqlCommand(sql, connection))
             {
                 connection.Open();
@@ -82,6 +84,16 @@ namespace Tests
         {
             Assert.Equal("ok", Reverse("001", "1", out _));
             Assert.Equal("1,0,4;2,,1;3,30,1 | 30 | 31,30 | 301,30,31;401,40,31", DemoTablesNow());
+            Assert.Equal("error", Reverse("001", "1", out string message));
+            Assert.Equal("Fis Referans Yok", message);
+        }
+
+        [Fact]
+        public void ConnectionIsReleased()
+        {
+            Reverse("001", "2", out _);
+            SqlConnection.ClearAllPools();
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(), c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
         }
 
         [Theory]

@@ -33,13 +33,14 @@ namespace MilaTor
             string slTransTable = QuoteSqlName(firmstr) + ".." + QuoteSqlName(linesBodyStr + "_SLTRANS");
             string stFicheTable = QuoteSqlName(firmstr) + ".." + QuoteSqlName(linesBodyStr + "_STFICHE");
             SqlCommand command = new SqlCommand();
-            SqlConnection cnn = new SqlConnection();
+            // Disposed on every return, so the connection goes back to the pool.
+            using SqlConnection cnn = new SqlConnection();
             SqlCommand sqlcommand = new SqlCommand();
             try
             {
                 // No Initial Catalog is set, so every table below must be named with its database
                 // prefix.
-                cnn.ConnectionString = "Server=" + server + ";User ID=" + username + ";Password=" + password + "";
+                cnn.ConnectionString = new SqlConnectionStringBuilder { DataSource = server, UserID = username, Password = password }.ConnectionString;
                 cnn.Open();
                 if (cnn.State == ConnectionState.Open)
                 {
@@ -72,7 +73,8 @@ namespace MilaTor
             string ficheNostr = "";
             command.Connection = cnn;
             // If several rows share the ID, the last LFREF read wins. No row, or an empty LFREF,
-            // means the slip was never posted, so nothing is touched.
+            // means the slip was never posted, and LFREF '0' that it was already reversed, so
+            // nothing is touched.
             command.CommandText = "Select LFREF FROM " + depoTransTable + " WHERE ID=@id";
             command.Parameters.Clear();
             command.Parameters.AddWithValue("@id", id ?? "");
@@ -81,7 +83,7 @@ namespace MilaTor
             while (dr.Read())
                 ficheNostr = dr["LFREF"].ToString();
             dr.Close();
-            if (string.Compare(ficheNostr, "", false) == 0)
+            if (string.Compare(ficheNostr, "", false) == 0 || string.Compare(ficheNostr, "0", false) == 0)
             {
                 this.ErrorString = "error";
                 this.ReceivedData = CompressModule.CompressString("Fis Referans Yok");
@@ -213,9 +215,8 @@ namespace MilaTor
 
                             command.ExecuteNonQuery();
                             sqlcommand.Connection = cnn;
-                            // ONAY '4' together with LFREF '0' marks the transfer as reverted.
-                            // Since '0' is not an empty string, a second call passes the first
-                            // check and then looks for a slip with LOGICALREF 0.
+                            // ONAY '4' together with LFREF '0' marks the transfer as reverted, and a
+                            // second call stops at the first check.
                             sqlcommand.CommandText = "UPDATE " + depoTransTable + " SET ONAY='4',LFREF='0' WHERE ID=@id";
                             sqlcommand.Parameters.Clear();
                             sqlcommand.Parameters.AddWithValue("@id", id ?? "");
@@ -237,11 +238,17 @@ namespace MilaTor
                     {
                         ProjectData.SetProjectError(ex1);
                         command.Connection = cnn;
-                        // If this rollback itself throws, the exception escapes the method without
-                        // being logged or reported.
+                        // The server may already have ended the transaction (a deadlock or a broken
+                        // connection); a failing rollback is ignored and ex1 is reported below.
                         command.CommandText = "ROLLBACK TRANSACTION";
                         command.Parameters.Clear();
-                        command.ExecuteNonQuery();
+                        try
+                        {
+                            command.ExecuteNonQuery();
+                        }
+                        catch (Exception)
+                        {
+                        }
                         this.ErrorString = "error";
                         this.ReceivedData = CompressModule.CompressString(Information.Err().Description);
                         ObjectModule.Log_SqlControl("Logomanualfisgerial 101->" + Information.Err().Description);
