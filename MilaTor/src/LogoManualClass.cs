@@ -92,7 +92,7 @@ namespace MilaTor
             }
             else
             {
-                System.Collections.Generic.List<string> abc = new System.Collections.Generic.List<string>();
+                System.Collections.Generic.List<string> stLineRefs = new System.Collections.Generic.List<string>();
                 command.Connection = cnn;
                 command.CommandText = "SELECT LOGICALREF FROM " + stLineTable + " WHERE STFICHEREF=@ficheNo";
                 command.Parameters.Clear();
@@ -100,13 +100,13 @@ namespace MilaTor
 
                 dr = command.ExecuteReader();
                 while (dr.Read())
-                    abc.Add(Conversions.ToString(dr["LOGICALREF"]));
+                    stLineRefs.Add(Conversions.ToString(dr["LOGICALREF"]));
                 dr.Close();
-                int counter = 0;
-                int lastIndex = abc.Count - 1;
+                bool movedOn = false;
+                int lastIndex = stLineRefs.Count - 1;
                 // A serial/lot row from another slip that points at one of this slip's stock lines
                 // through INTRANSREF means the stock has moved on. Any single hit blocks the whole
-                // reversal, and counter is set to 1 rather than counted.
+                // reversal.
                 for (int i = 0; i <= lastIndex; i++)
                 {
                     command.Connection = cnn;
@@ -115,15 +115,15 @@ namespace MilaTor
                     command.CommandText = "SELECT * FROM " + slTransTable + " WHERE STFICHEREF<>@ficheNo AND INTRANSREF=@ref";
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@ficheNo", ficheNostr);
-                    command.Parameters.AddWithValue("@ref", abc[i].ToString());
+                    command.Parameters.AddWithValue("@ref", stLineRefs[i].ToString());
 
                     dr = command.ExecuteReader();
                     while (dr.Read())
-                        counter = 1;
+                        movedOn = true;
                     dr.Close();
                 }
 
-                if (counter == 1)
+                if (movedOn)
                 {
                     this.ErrorString = "error";
                     this.ReceivedData = CompressModule.CompressString("Fişte Seri/Lot'u Haraket Görmüş Satırlar Var. Fiş Çıkarılmayacaktır.");
@@ -143,9 +143,9 @@ namespace MilaTor
 
                         command.ExecuteNonQuery();
                     }
-                    catch (Exception ex22)
+                    catch (Exception ex)
                     {
-                        ProjectData.SetProjectError(ex22);
+                        ProjectData.SetProjectError(ex);
                         this.ErrorString = "error";
                         this.ReceivedData = CompressModule.CompressString(Information.Err().Description);
                         ObjectModule.Log_SqlControl("Logomanualfisgerial 101->" + Information.Err().Description);
@@ -163,7 +163,7 @@ namespace MilaTor
                             // Delete order is children first: serial/lot rows, then stock lines,
                             // then the slip header. This keeps no row left pointing at a deleted
                             // parent midway.
-                            System.Collections.Generic.List<string> xyz = new System.Collections.Generic.List<string>();
+                            System.Collections.Generic.List<string> slTransRefsToDelete = new System.Collections.Generic.List<string>();
                             command.Connection = cnn;
                             // Rows are collected first and then deleted one by one, because the
                             // reader must be closed before the same connection can run another
@@ -174,19 +174,19 @@ namespace MilaTor
 
                             dr = command.ExecuteReader();
                             while (dr.Read())
-                                xyz.Add(Conversions.ToString(dr["LOGICALREF"]));
+                                slTransRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                             dr.Close();
-                            int lastIndex1 = xyz.Count - 1;
+                            int lastIndex1 = slTransRefsToDelete.Count - 1;
                             for (int w = 0; w <= lastIndex1; w++)
                             {
                                 command.Connection = cnn;
                                 command.CommandText = "DELETE FROM " + slTransTable + " WHERE LOGICALREF=@ref";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", xyz[w].ToString());
+                                command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w].ToString());
 
                                 command.ExecuteNonQuery();
                             }
-                            System.Collections.Generic.List<string> def = new System.Collections.Generic.List<string>();
+                            System.Collections.Generic.List<string> stLineRefsToDelete = new System.Collections.Generic.List<string>();
                             command.Connection = cnn;
                             command.CommandText = "SELECT LOGICALREF FROM " + stLineTable + " WHERE STFICHEREF=@ficheNo";
                             command.Parameters.Clear();
@@ -194,15 +194,15 @@ namespace MilaTor
 
                             dr = command.ExecuteReader();
                             while (dr.Read())
-                                def.Add(Conversions.ToString(dr["LOGICALREF"]));
+                                stLineRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                             dr.Close();
-                            int lastIndex2 = def.Count - 1;
+                            int lastIndex2 = stLineRefsToDelete.Count - 1;
                             for (int u = 0; u <= lastIndex2; u++)
                             {
                                 command.Connection = cnn;
                                 command.CommandText = "DELETE FROM " + stLineTable + " WHERE LOGICALREF=@ref";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", def[u].ToString());
+                                command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u].ToString());
 
                                 command.ExecuteNonQuery();
                             }
