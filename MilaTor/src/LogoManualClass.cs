@@ -103,11 +103,10 @@ namespace MilaTor
                     stLineRefs.Add(Conversions.ToString(dr["LOGICALREF"]));
                 dr.Close();
                 bool movedOn = false;
-                int lastIndex = stLineRefs.Count - 1;
                 // A serial/lot row from another slip that points at one of this slip's stock lines
                 // through INTRANSREF means the stock has moved on. Any single hit blocks the whole
                 // reversal.
-                for (int i = 0; i <= lastIndex; i++)
+                for (int i = 0; i < stLineRefs.Count; i++)
                 {
                     command.Connection = cnn;
                     // This check runs before the transaction begins, so the rows are not locked
@@ -115,7 +114,7 @@ namespace MilaTor
                     command.CommandText = "SELECT * FROM " + slTransTable + " WHERE STFICHEREF<>@ficheNo AND INTRANSREF=@ref";
                     command.Parameters.Clear();
                     command.Parameters.AddWithValue("@ficheNo", ficheNostr);
-                    command.Parameters.AddWithValue("@ref", stLineRefs[i].ToString());
+                    command.Parameters.AddWithValue("@ref", stLineRefs[i]);
 
                     dr = command.ExecuteReader();
                     while (dr.Read())
@@ -156,7 +155,6 @@ namespace MilaTor
 
                     // Logo stratejisi iki aşamalı : seri lot satırlarını, stok satırlarını, stok fişini sil...
                     // ...depo transfer fişi tablosunda transfer fiş no ve onay durumunu güncelle
-                    string[] result = new string[3];
                     try
                     {
                         {
@@ -176,13 +174,12 @@ namespace MilaTor
                             while (dr.Read())
                                 slTransRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                             dr.Close();
-                            int lastIndex1 = slTransRefsToDelete.Count - 1;
-                            for (int w = 0; w <= lastIndex1; w++)
+                            for (int w = 0; w < slTransRefsToDelete.Count; w++)
                             {
                                 command.Connection = cnn;
                                 command.CommandText = "DELETE FROM " + slTransTable + " WHERE LOGICALREF=@ref";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w].ToString());
+                                command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w]);
 
                                 command.ExecuteNonQuery();
                             }
@@ -196,13 +193,12 @@ namespace MilaTor
                             while (dr.Read())
                                 stLineRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                             dr.Close();
-                            int lastIndex2 = stLineRefsToDelete.Count - 1;
-                            for (int u = 0; u <= lastIndex2; u++)
+                            for (int u = 0; u < stLineRefsToDelete.Count; u++)
                             {
                                 command.Connection = cnn;
                                 command.CommandText = "DELETE FROM " + stLineTable + " WHERE LOGICALREF=@ref";
                                 command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u].ToString());
+                                command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u]);
 
                                 command.ExecuteNonQuery();
                             }
@@ -230,8 +226,6 @@ namespace MilaTor
                             command.Parameters.Clear();
 
                             command.ExecuteNonQuery();
-
-                            result[0] = "ok";
                         }
                     }
                     catch (Exception ex1)
