@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System.Data;
@@ -92,7 +93,7 @@ namespace MilaTor
             }
             else
             {
-                System.Collections.Generic.List<string> stLineRefs = new System.Collections.Generic.List<string>();
+                List<string> stLineRefs = new List<string>();
                 command.Connection = cnn;
                 command.CommandText = "SELECT LOGICALREF FROM " + stLineTable + " WHERE STFICHEREF=@ficheNo";
                 command.Parameters.Clear();
@@ -157,76 +158,74 @@ namespace MilaTor
                     // ...depo transfer fişi tablosunda transfer fiş no ve onay durumunu güncelle
                     try
                     {
+                        // Delete order is children first: serial/lot rows, then stock lines,
+                        // then the slip header. This keeps no row left pointing at a deleted
+                        // parent midway.
+                        List<string> slTransRefsToDelete = new List<string>();
+                        command.Connection = cnn;
+                        // Rows are collected first and then deleted one by one, because the
+                        // reader must be closed before the same connection can run another
+                        // command.
+                        command.CommandText = "SELECT LOGICALREF FROM " + slTransTable + " WHERE STFICHEREF=@ficheNo";
+                        command.Parameters.Clear();
+                        command.Parameters.AddWithValue("@ficheNo", ficheNostr);
+
+                        dr = command.ExecuteReader();
+                        while (dr.Read())
+                            slTransRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
+                        dr.Close();
+                        for (int w = 0; w < slTransRefsToDelete.Count; w++)
                         {
-                            // Delete order is children first: serial/lot rows, then stock lines,
-                            // then the slip header. This keeps no row left pointing at a deleted
-                            // parent midway.
-                            System.Collections.Generic.List<string> slTransRefsToDelete = new System.Collections.Generic.List<string>();
                             command.Connection = cnn;
-                            // Rows are collected first and then deleted one by one, because the
-                            // reader must be closed before the same connection can run another
-                            // command.
-                            command.CommandText = "SELECT LOGICALREF FROM " + slTransTable + " WHERE STFICHEREF=@ficheNo";
+                            command.CommandText = "DELETE FROM " + slTransTable + " WHERE LOGICALREF=@ref";
                             command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@ficheNo", ficheNostr);
-
-                            dr = command.ExecuteReader();
-                            while (dr.Read())
-                                slTransRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
-                            dr.Close();
-                            for (int w = 0; w < slTransRefsToDelete.Count; w++)
-                            {
-                                command.Connection = cnn;
-                                command.CommandText = "DELETE FROM " + slTransTable + " WHERE LOGICALREF=@ref";
-                                command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w]);
-
-                                command.ExecuteNonQuery();
-                            }
-                            System.Collections.Generic.List<string> stLineRefsToDelete = new System.Collections.Generic.List<string>();
-                            command.Connection = cnn;
-                            command.CommandText = "SELECT LOGICALREF FROM " + stLineTable + " WHERE STFICHEREF=@ficheNo";
-                            command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@ficheNo", ficheNostr);
-
-                            dr = command.ExecuteReader();
-                            while (dr.Read())
-                                stLineRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
-                            dr.Close();
-                            for (int u = 0; u < stLineRefsToDelete.Count; u++)
-                            {
-                                command.Connection = cnn;
-                                command.CommandText = "DELETE FROM " + stLineTable + " WHERE LOGICALREF=@ref";
-                                command.Parameters.Clear();
-                                command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u]);
-
-                                command.ExecuteNonQuery();
-                            }
-                            command.Connection = cnn;
-                            // LFREF holds the slip's own LOGICALREF, which is why the header is
-                            // matched on LOGICALREF.
-                            command.CommandText = "DELETE FROM " + stFicheTable + " WHERE LOGICALREF=@ficheNo";
-                            command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@ficheNo", ficheNostr);
-
-                            command.ExecuteNonQuery();
-                            sqlcommand.Connection = cnn;
-                            // ONAY '4' together with LFREF '0' marks the transfer as reverted, and a
-                            // second call stops at the first check.
-                            sqlcommand.CommandText = "UPDATE " + depoTransTable + " SET ONAY='4',LFREF='0' WHERE ID=@id";
-                            sqlcommand.Parameters.Clear();
-                            sqlcommand.Parameters.AddWithValue("@id", id ?? "");
-
-                            sqlcommand.ExecuteNonQuery();
-
-                            command.Connection = cnn;
-                            // Commit only after all four steps succeed. Any failure above jumps to
-                            // the rollback, so no partial reversal is kept.
-                            command.CommandText = "COMMIT TRANSACTION";
-                            command.Parameters.Clear();
+                            command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w]);
 
                             command.ExecuteNonQuery();
                         }
+                        List<string> stLineRefsToDelete = new List<string>();
+                        command.Connection = cnn;
+                        command.CommandText = "SELECT LOGICALREF FROM " + stLineTable + " WHERE STFICHEREF=@ficheNo";
+                        command.Parameters.Clear();
+                        command.Parameters.AddWithValue("@ficheNo", ficheNostr);
+
+                        dr = command.ExecuteReader();
+                        while (dr.Read())
+                            stLineRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
+                        dr.Close();
+                        for (int u = 0; u < stLineRefsToDelete.Count; u++)
+                        {
+                            command.Connection = cnn;
+                            command.CommandText = "DELETE FROM " + stLineTable + " WHERE LOGICALREF=@ref";
+                            command.Parameters.Clear();
+                            command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u]);
+
+                            command.ExecuteNonQuery();
+                        }
+                        command.Connection = cnn;
+                        // LFREF holds the slip's own LOGICALREF, which is why the header is
+                        // matched on LOGICALREF.
+                        command.CommandText = "DELETE FROM " + stFicheTable + " WHERE LOGICALREF=@ficheNo";
+                        command.Parameters.Clear();
+                        command.Parameters.AddWithValue("@ficheNo", ficheNostr);
+
+                        command.ExecuteNonQuery();
+                        sqlcommand.Connection = cnn;
+                        // ONAY '4' together with LFREF '0' marks the transfer as reverted, and a
+                        // second call stops at the first check.
+                        sqlcommand.CommandText = "UPDATE " + depoTransTable + " SET ONAY='4',LFREF='0' WHERE ID=@id";
+                        sqlcommand.Parameters.Clear();
+                        sqlcommand.Parameters.AddWithValue("@id", id ?? "");
+
+                        sqlcommand.ExecuteNonQuery();
+
+                        command.Connection = cnn;
+                        // Commit only after all four steps succeed. Any failure above jumps to
+                        // the rollback, so no partial reversal is kept.
+                        command.CommandText = "COMMIT TRANSACTION";
+                        command.Parameters.Clear();
+
+                        command.ExecuteNonQuery();
                     }
                     catch (Exception ex1)
                     {
