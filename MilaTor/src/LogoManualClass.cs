@@ -174,12 +174,12 @@ namespace MilaTor
                         while (dr.Read())
                             slTransRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                         dr.Close();
-                        for (int w = 0; w < slTransRefsToDelete.Count; w++)
+                        for (int i = 0; i < slTransRefsToDelete.Count; i++)
                         {
                             command.Connection = cnn;
                             command.CommandText = "DELETE FROM " + slTransTable + " WHERE LOGICALREF=@ref";
                             command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@ref", slTransRefsToDelete[w]);
+                            command.Parameters.AddWithValue("@ref", slTransRefsToDelete[i]);
 
                             command.ExecuteNonQuery();
                         }
@@ -193,12 +193,12 @@ namespace MilaTor
                         while (dr.Read())
                             stLineRefsToDelete.Add(Conversions.ToString(dr["LOGICALREF"]));
                         dr.Close();
-                        for (int u = 0; u < stLineRefsToDelete.Count; u++)
+                        for (int i = 0; i < stLineRefsToDelete.Count; i++)
                         {
                             command.Connection = cnn;
                             command.CommandText = "DELETE FROM " + stLineTable + " WHERE LOGICALREF=@ref";
                             command.Parameters.Clear();
-                            command.Parameters.AddWithValue("@ref", stLineRefsToDelete[u]);
+                            command.Parameters.AddWithValue("@ref", stLineRefsToDelete[i]);
 
                             command.ExecuteNonQuery();
                         }
